@@ -1,0 +1,9 @@
+namespace AmbientFlow.Core.Enums;
+
+public enum OperationMode
+{
+    Standard,
+    WorkSchedule,
+    SmartContext,
+    CitrixFocus
+}

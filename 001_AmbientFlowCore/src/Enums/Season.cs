@@ -1,0 +1,3 @@
+namespace AmbientFlow.Core.Enums;
+
+public enum Season { Winter, Spring, Summer, Autumn }

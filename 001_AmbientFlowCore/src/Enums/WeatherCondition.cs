@@ -1,0 +1,12 @@
+namespace AmbientFlow.Core.Enums;
+
+public enum WeatherCondition
+{
+    Unknown,
+    Sunny,
+    PartlyCloudy,
+    Overcast,
+    Rainy,
+    Thunderstorm,
+    ManualOverride
+}

@@ -1,0 +1,12 @@
+namespace AmbientFlow.Core.Enums;
+
+public enum WindowContextType
+{
+    Unknown,
+    DocumentWhiteSurface,
+    DarkModeContent,
+    VideoConferenceOrFullscreen,
+    Standard,
+    CitrixSession,
+    Blacklisted
+}

@@ -1,0 +1,7 @@
+namespace AmbientFlow.Core.Interfaces;
+
+public interface ILicensingService
+{
+    Task<bool?> ValidateLicenseAsync(string licenseKey);
+    Task<bool> ActivateLicenseAsync(string licenseKey);
+}

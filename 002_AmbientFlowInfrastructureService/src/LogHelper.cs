@@ -1,0 +1,9 @@
+namespace AmbientFlow.Infrastructure.Services;
+
+public static class LogHelper
+{
+    public static void Log(string msg)
+    {
+       
+    }
+}
