@@ -10,7 +10,8 @@ namespace AmbientFlow.Infrastructure.Services;
 
 public class LemonSqueezyLicensingService : ILicensingService
 {
-    private const string LemonSqueezyApiUrl = "https://api.lemonsqueezy.com/v1/licenses/activate";
+    private static readonly string LicenseApiBase = Environment.GetEnvironmentVariable("AMBIENTFLOW_LICENSE_API") ?? "https://api.lemonsqueezy.com/v1/licenses";
+    private static readonly string LemonSqueezyApiUrl = LicenseApiBase + "/activate";
     private readonly System.Net.Http.HttpClient _httpClient;
     private readonly ILogger<LemonSqueezyLicensingService> _logger;
     private readonly ISettingsService _settingsService;
@@ -229,7 +230,7 @@ public class LemonSqueezyLicensingService : ILicensingService
             _httpClient.DefaultRequestHeaders.Accept.Clear();
             _httpClient.DefaultRequestHeaders.Accept.Add(new System.Net.Http.Headers.MediaTypeWithQualityHeaderValue("application/json"));
 
-            const string validateUrl = "https://api.lemonsqueezy.com/v1/licenses/validate";
+            string validateUrl = LicenseApiBase + "/validate";
             
             LogHelper.Log("Sending HTTP POST to Lemon Squeezy /validate...");
             var response = await _httpClient.PostAsJsonAsync(validateUrl, request);

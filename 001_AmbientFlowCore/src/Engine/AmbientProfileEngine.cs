@@ -3,7 +3,6 @@ using AmbientFlow.Core.Enums;
 using AmbientFlow.Core.Interfaces;
 using AmbientFlow.Core.Models;
 using AmbientFlow.Core.Services;
-using AmbientFlow.Core.Utilities;
 
 namespace AmbientFlow.Core.Engine;
 

@@ -94,7 +94,7 @@ public sealed class WorktimeScheduler : IWorktimeScheduler, IDisposable
 
     public WorkSchedule GetActiveSchedule() 
     { 
-        return new WorkSchedule();
+        return _settingsService.CurrentSettings?.WorkSchedule ?? new WorkSchedule();
     }
 
     public async Task UpdateScheduleAsync(WorkSchedule schedule, CancellationToken cancellationToken = default)
@@ -102,6 +102,8 @@ public sealed class WorktimeScheduler : IWorktimeScheduler, IDisposable
         if (schedule is null) throw new ArgumentNullException(nameof(schedule));
 
         var current = _settingsService.CurrentSettings ?? await _settingsService.LoadAsync(cancellationToken);
+        current.WorkSchedule = schedule;
+        await _settingsService.SaveAsync(current, cancellationToken);
         _solarCacheDate = DateOnly.MinValue;
         _logger.LogInformation("WorkSchedule aktualisiert: {Start}-{End}, Pause {BreakMin}min.", schedule.WorkStart, schedule.WorkEnd, schedule.LunchBreakMinutes);
     }
@@ -145,7 +147,7 @@ public sealed class WorktimeScheduler : IWorktimeScheduler, IDisposable
         await Task.Run(() => PhaseTransitioned?.Invoke(this, newPhase));
     }
 
-    private static AmbientFlow.Core.Models.AmbientColorMatrix GetBaseMatrixForPhase(AmbientPhase phase) => phase switch
+    internal static AmbientFlow.Core.Models.AmbientColorMatrix GetBaseMatrixForPhase(AmbientPhase phase) => phase switch
     {
         AmbientPhase.Fokus => AmbientFlow.Core.Models.AmbientColorMatrix.CreateFocus(),
         AmbientPhase.Relax => AmbientFlow.Core.Models.AmbientColorMatrix.CreateRelax(),

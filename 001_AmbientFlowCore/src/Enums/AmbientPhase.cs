@@ -10,4 +10,6 @@ public enum AmbientPhase
     Regeneration,
     EveningBalance,
     ManualOverride,
+    DeepRest,
+    Factory,
 }
