@@ -4,7 +4,6 @@ using AmbientFlow.Core.Interfaces;
 using AmbientFlow.Core.Models;
 using AmbientFlow.Core.Services;
 using AmbientFlow.Infrastructure.Services;
-using AmbientFlow.Infrastructure.Win32;
 using Microsoft.Extensions.Logging.Abstractions;
 using static AmbientFlow.Tests.TestSettings;
 
@@ -21,14 +20,12 @@ public sealed class AmbientProfileEngineTests
 
     private static async Task<(AmbientProfileEngine Engine, SettingsService Settings)> CreateAsync(UserSettings settings, IContextAnalysisEngine? context = null)
     {
-        var settingsService = Create(out _);
-        await settingsService.SaveAsync(settings);
+        var settingsService = await TestSettings.CreateAsync(settings);
         var engine = new AmbientProfileEngine(
             new ColorMatrixFactory(),
             new WorktimeScheduler(settingsService, NullLogger<WorktimeScheduler>.Instance),
             new WeatherService(),
-            context ?? new ContextAnalysisEngine(settingsService, NullLogger<ContextAnalysisEngine>.Instance,
-                NullLogger<WindowDetectionService>.Instance, NullLogger<CpuUsageMonitor>.Instance),
+            context ?? CreateContextEngine(settingsService),
             settingsService,
             NullLogger<AmbientProfileEngine>.Instance);
         return (engine, settingsService);

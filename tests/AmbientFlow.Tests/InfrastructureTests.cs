@@ -3,7 +3,6 @@ using System.Net;
 using AmbientFlow.Core.Enums;
 using AmbientFlow.Core.Models;
 using AmbientFlow.Infrastructure.Services;
-using AmbientFlow.Infrastructure.Win32;
 using Microsoft.Extensions.Logging.Abstractions;
 using static AmbientFlow.Tests.TestSettings;
 
@@ -22,9 +21,6 @@ public sealed class InfrastructureTests
             return Task.FromResult(new HttpResponseMessage(status) { Content = new StringContent(body) });
         }
     }
-
-    private static ContextAnalysisEngine CreateContextEngine(SettingsService settings) =>
-        new(settings, NullLogger<ContextAnalysisEngine>.Instance, NullLogger<WindowDetectionService>.Instance, NullLogger<CpuUsageMonitor>.Instance);
 
     [Fact]
     public async Task SettingsService_SaveThenLoad_RoundTrips()
@@ -62,9 +58,7 @@ public sealed class InfrastructureTests
     [Fact]
     public async Task ContextAnalysisEngine_IsProcessBlacklisted_IgnoresCase_AndEmptyName()
     {
-        var settings = Create(out _);
-        await settings.SaveAsync(new UserSettings { BlacklistedProcessNames = ["Game"] });
-        var engine = CreateContextEngine(settings);
+        var engine = CreateContextEngine(await CreateAsync(new UserSettings { BlacklistedProcessNames = ["Game"] }));
 
         Assert.True(engine.IsProcessBlacklisted("GAME"));
         Assert.False(engine.IsProcessBlacklisted("notepad"));

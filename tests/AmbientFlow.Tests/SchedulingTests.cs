@@ -8,12 +8,8 @@ namespace AmbientFlow.Tests;
 
 public sealed class SchedulingTests
 {
-    private static async Task<WorktimeScheduler> CreateSchedulerAsync(UserSettings settings)
-    {
-        var settingsService = Create(out _);
-        await settingsService.SaveAsync(settings);
-        return new WorktimeScheduler(settingsService, NullLogger<WorktimeScheduler>.Instance);
-    }
+    private static async Task<WorktimeScheduler> CreateSchedulerAsync(UserSettings settings) =>
+        new(await CreateAsync(settings), NullLogger<WorktimeScheduler>.Instance);
 
     [Fact]
     public async Task WorktimeScheduler_GivesPhaseOfSlotHoldingNow()

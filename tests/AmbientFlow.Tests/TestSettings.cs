@@ -1,6 +1,8 @@
 using AmbientFlow.Core.Enums;
 using AmbientFlow.Core.Models;
 using AmbientFlow.Infrastructure.Services;
+using AmbientFlow.Infrastructure.Win32;
+using Microsoft.Extensions.Logging.Abstractions;
 
 namespace AmbientFlow.Tests;
 
@@ -21,6 +23,18 @@ internal static class TestSettings
             return new SettingsService();
         }
     }
+
+    /// <summary>A new SettingsService that has saved <paramref name="settings"/>.</summary>
+    public static async Task<SettingsService> CreateAsync(UserSettings settings)
+    {
+        var settingsService = Create(out _);
+        await settingsService.SaveAsync(settings);
+        return settingsService;
+    }
+
+    /// <summary>The ContextAnalysisEngine as the program creates it.</summary>
+    public static ContextAnalysisEngine CreateContextEngine(SettingsService settings) =>
+        new(settings, NullLogger<ContextAnalysisEngine>.Instance, NullLogger<WindowDetectionService>.Instance, NullLogger<CpuUsageMonitor>.Instance);
 
     /// <summary>A slot from <paramref name="fromMinutes"/> to <paramref name="toMinutes"/> relative to the local time now.</summary>
     public static TimeSlot Slot(AmbientPhase phase, int fromMinutes, int toMinutes)
