@@ -50,6 +50,10 @@ engine.ProfileCalculated += (_, profile) => Console.WriteLine(
     $"{profile.ActivePhase} R={profile.FinalMatrix.M11:F3} G={profile.FinalMatrix.M22:F3} B={profile.FinalMatrix.M33:F3} " +
     $"Rendering={profile.IsRenderingEnabled} Blacklist={profile.IsBlacklistActive} NightLight={profile.IsNightLightActive}");
 
+// Restzeit des Override-Timers für das Ausblenden in der letzten Minute (ab der nächsten Berechnung).
+engine.ProfileCalculated += (_, _) => engine.BioTimeRemainingSeconds =
+    settingsService.CurrentSettings.OverrideUntil is { } until ? Math.Max(0, (until - DateTimeOffset.UtcNow).TotalSeconds) : 0;
+
 // SystemEvents gibt es nur unter Windows.
 using var sessionTracker = OperatingSystem.IsWindows()
     ? new SystemEventTracker(loggerFactory.CreateLogger<SystemEventTracker>())

@@ -55,7 +55,7 @@ public sealed class AmbientProfileEngineTests
     }
 
     [Fact]
-    public async Task ManualProfile_AppliesWithAutomationOff_AndExpiredTimerRestoresAutomation()
+    public async Task ManualProfile_AppliesWithAutomationOff_FadesOutInLastMinute_AndExpiredTimerRestoresAutomation()
     {
         var (engine, settings) = await CreateAsync(new UserSettings
         {
@@ -66,9 +66,14 @@ public sealed class AmbientProfileEngineTests
             CurrentDaySlots = [Slot(AmbientPhase.Relax, -60, 60)],
         });
 
+        engine.ForceSnapOnNextCalculation();
         var manual = await engine.CalculateCurrentProfileAsync();
         Assert.Equal(AmbientPhase.Kreativ, manual.ActivePhase);
         Assert.True(manual.IsManualOverrideActive);
+
+        engine.BioTimeRemainingSeconds = 30;
+        var fadingOut = await engine.CalculateCurrentProfileAsync();
+        Assert.Equal(1f - (1f - manual.FinalMatrix.M22) / 2, fadingOut.FinalMatrix.M22, 4);
 
         settings.CurrentSettings.OverrideUntil = DateTimeOffset.UtcNow.AddMinutes(-1);
         var afterTimer = await engine.CalculateCurrentProfileAsync();
