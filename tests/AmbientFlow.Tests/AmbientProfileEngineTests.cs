@@ -142,7 +142,7 @@ public sealed class AmbientProfileEngineTests
     }
 
     [Fact]
-    public async Task PhaseChange_Fades_SnapLandsOnTarget_AndPauseRaisesDisabledProfile()
+    public async Task PhaseChange_Fades_SnapLandsOnTarget_AndPauseHoldsDisabledProfile()
     {
         var (engine, settings) = await CreateAsync(new UserSettings { RelaxIntensity = 1f, CurrentDaySlots = [Slot(AmbientPhase.Relax, -60, 60)] });
         engine.ForceSnapOnNextCalculation();
@@ -161,6 +161,7 @@ public sealed class AmbientProfileEngineTests
         AmbientProfile? paused = null;
         engine.ProfileCalculated += (_, profile) => paused = profile;
         await engine.PauseAsync();
+        settings.FireSettingsChanged();
         await engine.StopAsync();
 
         Assert.False(engine.IsActive);

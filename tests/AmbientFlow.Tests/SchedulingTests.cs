@@ -20,6 +20,16 @@ public sealed class SchedulingTests
         });
 
         Assert.Equal(AmbientPhase.Kreativ, await scheduler.GetCurrentPhaseAsync());
+        Assert.True(scheduler.IsTransitionActive);
+    }
+
+    [Fact]
+    public async Task WorktimeScheduler_Disabled_SwitchesToLinearWithoutFade()
+    {
+        var scheduler = await CreateSchedulerAsync(new UserSettings { IsAmbientFlowActive = false });
+
+        Assert.Equal(AmbientPhase.Linear, await scheduler.GetCurrentPhaseAsync());
+        Assert.False(scheduler.IsTransitionActive);
     }
 
     [Fact]
@@ -73,6 +83,17 @@ public sealed class SchedulingTests
         var schedule = withSchedule ? new WorkSchedule { WorkEnd = new(17, 0) } : null;
 
         Assert.Equal(expected, new CircadianEngine().DetermineZone(TimeOnly.Parse(now), solar, schedule));
+    }
+
+    [Fact]
+    public void CircadianEngine_SunsetAfter22_NightDoesNotWrapIntoTheDay()
+    {
+        // High latitude in summer: sunset + 2 h lies past midnight.
+        var solar = new SolarData { Sunrise = new(4, 0), SolarNoon = new(13, 15), Sunset = new(22, 30) };
+        var engine = new CircadianEngine();
+
+        Assert.Equal(CircadianZone.DayWork, engine.DetermineZone(new(10, 0), solar, null));
+        Assert.Equal(CircadianZone.PostSunset, engine.DetermineZone(new(23, 30), solar, null));
     }
 
     [Fact]

@@ -69,7 +69,7 @@ public sealed class AmbientProfileEngine : IAmbientProfileEngine, IDisposable
         _automationScheduler = new AmbientFlow.Core.Services.AutomationScheduler(Microsoft.Extensions.Logging.Abstractions.NullLogger<AmbientFlow.Core.Services.AutomationScheduler>.Instance, _settingsService);
         _fadeEngine = new AmbientFlow.Core.Services.ProfileFadeEngine(Microsoft.Extensions.Logging.Abstractions.NullLogger<AmbientFlow.Core.Services.ProfileFadeEngine>.Instance);
 
-        _settingsService.SettingsChanged += (s, e) => _ = CalculateCurrentProfileAsync();
+        _settingsService.SettingsChanged += (s, e) => { if (IsActive) _ = CalculateCurrentProfileAsync(); };
     }
 
     /// <inheritdoc/>

@@ -53,7 +53,7 @@ public sealed class CircadianEngine
         if (now < morningRiseEnd)
             return CircadianZone.MorningRise;
 
-        if (now >= nightStart)
+        if (now >= nightStart && nightStart > solar.Sunset)
             return CircadianZone.Night;
 
         if (now >= solar.Sunset)

@@ -142,7 +142,7 @@ public sealed class WorktimeScheduler : IWorktimeScheduler, IDisposable
         }
 
         var duration = overrideDuration ?? TransitionDuration;
-        _activeTransition = new MatrixTransition(oldMatrix, newMatrix, duration);
+        _activeTransition = duration > TimeSpan.Zero ? new MatrixTransition(oldMatrix, newMatrix, duration) : null;
 
         await Task.Run(() => PhaseTransitioned?.Invoke(this, newPhase));
     }
