@@ -1,4 +1,5 @@
 using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Logging.Abstractions;
 using AmbientFlow.Core.Enums;
 using AmbientFlow.Core.Interfaces;
 using AmbientFlow.Core.Models;
@@ -26,20 +27,20 @@ public sealed class AmbientProfileEngine : IAmbientProfileEngine, IDisposable
     private readonly ISettingsService _settingsService;
     private readonly IContextAnalysisEngine _contextEngine;
     private readonly ILogger<AmbientProfileEngine> _logger;
-    private readonly AmbientFlow.Core.Services.AutomationScheduler _automationScheduler;
+    private readonly AutomationScheduler _automationScheduler;
 
-    // ------------------------------------------------------------------ Engine-Lifecrecle
+    // ------------------------------------------------------------------ Engine-Lifecycle
     private CancellationTokenSource? _engineCts;
     private Task? _engineLoopTask;
     private bool _isDisposed;
 
     // ------------------------------------------------------------------ Fade-Übergangssteuerung
-    private readonly AmbientFlow.Core.Services.ProfileFadeEngine _fadeEngine;
+    private readonly ProfileFadeEngine _fadeEngine;
     private AmbientPhase _lastActivePhase;
     private bool _lastAutomationState;
     private bool _snapOnNextCalculation;
-    private AmbientFlow.Core.Models.AmbientColorMatrix _lastAppliedMatrix = AmbientFlow.Core.Models.AmbientColorMatrix.CreateIdentity();
-    private AmbientFlow.Core.Models.AmbientColorMatrix _fadeSourceMatrix = AmbientFlow.Core.Models.AmbientColorMatrix.CreateIdentity();
+    private AmbientColorMatrix _lastAppliedMatrix = AmbientColorMatrix.CreateIdentity();
+    private AmbientColorMatrix _fadeSourceMatrix = AmbientColorMatrix.CreateIdentity();
     private bool _firstCalculation = true;
     private readonly DateTime _engineStartTime = DateTime.Now;
 
@@ -66,8 +67,8 @@ public sealed class AmbientProfileEngine : IAmbientProfileEngine, IDisposable
         _contextEngine = contextEngine ?? throw new ArgumentNullException(nameof(contextEngine));
         _settingsService = settingsService ?? throw new ArgumentNullException(nameof(settingsService));
         _logger = logger ?? throw new ArgumentNullException(nameof(logger));
-        _automationScheduler = new AmbientFlow.Core.Services.AutomationScheduler(Microsoft.Extensions.Logging.Abstractions.NullLogger<AmbientFlow.Core.Services.AutomationScheduler>.Instance, _settingsService);
-        _fadeEngine = new AmbientFlow.Core.Services.ProfileFadeEngine(Microsoft.Extensions.Logging.Abstractions.NullLogger<AmbientFlow.Core.Services.ProfileFadeEngine>.Instance);
+        _automationScheduler = new AutomationScheduler(NullLogger<AutomationScheduler>.Instance, _settingsService);
+        _fadeEngine = new ProfileFadeEngine(NullLogger<ProfileFadeEngine>.Instance);
 
         _settingsService.SettingsChanged += (s, e) => { if (IsActive) _ = CalculateCurrentProfileAsync(); };
     }
@@ -143,7 +144,6 @@ public sealed class AmbientProfileEngine : IAmbientProfileEngine, IDisposable
             }
 
             AmbientPhase activePhase = await DeterminePhaseAsync(settings);
-            AmbientPhase displayPhase = activePhase;
             _logger.LogDebug("Aktive Phase: {Phase}", activePhase);
 
             AmbientColorMatrix baseMatrix = await _matrixFactory.GetMatrixForProfileAsync(activePhase);
@@ -173,11 +173,8 @@ public sealed class AmbientProfileEngine : IAmbientProfileEngine, IDisposable
                 return blacklistedProfile;
             }
 
-            AmbientColorMatrix adjustedMatrix = baseMatrix;
-            displayPhase = activePhase;
-
             float sliderIntensity;
-            switch (displayPhase)
+            switch (activePhase)
             {
                 case AmbientPhase.Relax:
                 case AmbientPhase.Regeneration:
@@ -195,23 +192,23 @@ public sealed class AmbientProfileEngine : IAmbientProfileEngine, IDisposable
             }
 
             // Phasenabhängige Obergrenze der Filterstärke
-            float PhaseCeilingFactor;
-            switch (displayPhase)
+            float phaseCeilingFactor;
+            switch (activePhase)
             {
                 case AmbientPhase.Relax:
                 case AmbientPhase.Regeneration:
                 case AmbientPhase.EveningBalance:
-                    PhaseCeilingFactor = 0.5625f;
+                    phaseCeilingFactor = 0.5625f;
                     break;
                 case AmbientPhase.Kreativ:
-                    PhaseCeilingFactor = 0.75f;
+                    phaseCeilingFactor = 0.75f;
                     break;
                 default:
-                    PhaseCeilingFactor = 1.0f;
+                    phaseCeilingFactor = 1.0f;
                     break;
             }
 
-            float mappedStrength = 0.01f + (sliderIntensity * PhaseCeilingFactor * 0.99f);
+            float mappedStrength = 0.01f + (sliderIntensity * phaseCeilingFactor * 0.99f);
             const float physicalFloor = 0.01f;
             float strength = Math.Clamp(mappedStrength, physicalFloor, 1.0f);
 
@@ -243,9 +240,9 @@ public sealed class AmbientProfileEngine : IAmbientProfileEngine, IDisposable
             }
 
             AmbientColorMatrix microAdjustedMatrix = AmbientColorMatrix.CreateIdentity();
-            microAdjustedMatrix.M11 = 1.0f - strength * (1.0f - adjustedMatrix.M11);
-            microAdjustedMatrix.M22 = 1.0f - strength * (1.0f - adjustedMatrix.M22);
-            microAdjustedMatrix.M33 = 1.0f - strength * (1.0f - adjustedMatrix.M33);
+            microAdjustedMatrix.M11 = 1.0f - strength * (1.0f - baseMatrix.M11);
+            microAdjustedMatrix.M22 = 1.0f - strength * (1.0f - baseMatrix.M22);
+            microAdjustedMatrix.M33 = 1.0f - strength * (1.0f - baseMatrix.M33);
 
             microAdjustedMatrix.M11 *= weatherThrottle;
             microAdjustedMatrix.M22 *= weatherThrottle;
@@ -263,7 +260,7 @@ public sealed class AmbientProfileEngine : IAmbientProfileEngine, IDisposable
                 }
             }
 
-            float CalculatedOpacity = 1.0f;
+            float calculatedOpacity = 1.0f;
 
             AmbientColorMatrix blendedMatrix;
 
@@ -340,12 +337,12 @@ public sealed class AmbientProfileEngine : IAmbientProfileEngine, IDisposable
                 WeatherModifierBlue = 1.0f,
                 WeatherThrottleFactor = weatherThrottle,
                 Intensity = sliderIntensity,
-                CalculatedOpacity = CalculatedOpacity,
+                CalculatedOpacity = calculatedOpacity,
                 IsRenderingEnabled = true,
                 IsManualOverrideActive = settings.IsProfileOverrideActive,
                 IsBlacklistActive = false,
                 IsNightLightActive = isNightLight,
-                HelpText = GetHelpText(displayPhase),
+                HelpText = GetHelpText(activePhase),
                 ActiveSeason = _worktimeScheduler.GetCurrentSeason(),
                 CalculatedAt = DateTimeOffset.UtcNow,
             };
@@ -354,7 +351,7 @@ public sealed class AmbientProfileEngine : IAmbientProfileEngine, IDisposable
 
             _logger.LogInformation(
                 "Profil: Phase={Phase} | Fade={Fading} | Opacity={Opacity:P0}",
-                activePhase, _fadeEngine.IsFading, CalculatedOpacity);
+                activePhase, _fadeEngine.IsFading, calculatedOpacity);
 
             return profile;
         }

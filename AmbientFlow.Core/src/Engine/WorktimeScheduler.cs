@@ -147,16 +147,16 @@ public sealed class WorktimeScheduler : IWorktimeScheduler, IDisposable
         await Task.Run(() => PhaseTransitioned?.Invoke(this, newPhase));
     }
 
-    internal static AmbientFlow.Core.Models.AmbientColorMatrix GetBaseMatrixForPhase(AmbientPhase phase) => phase switch
+    internal static AmbientColorMatrix GetBaseMatrixForPhase(AmbientPhase phase) => phase switch
     {
-        AmbientPhase.Fokus => AmbientFlow.Core.Models.AmbientColorMatrix.CreateFocus(),
-        AmbientPhase.Relax => AmbientFlow.Core.Models.AmbientColorMatrix.CreateRelax(),
-        AmbientPhase.Kreativ => AmbientFlow.Core.Models.AmbientColorMatrix.CreateCreative(),
-        AmbientPhase.Linear => AmbientFlow.Core.Models.AmbientColorMatrix.CreateLinear(),
-        AmbientPhase.Activation => AmbientFlow.Core.Models.AmbientColorMatrix.CreateFocus(),
-        AmbientPhase.Regeneration => AmbientFlow.Core.Models.AmbientColorMatrix.CreateCreative(),
-        AmbientPhase.EveningBalance => AmbientFlow.Core.Models.AmbientColorMatrix.CreateRelax(),
-        _ => AmbientFlow.Core.Models.AmbientColorMatrix.CreateIdentity()
+        AmbientPhase.Fokus => AmbientColorMatrix.CreateFocus(),
+        AmbientPhase.Relax => AmbientColorMatrix.CreateRelax(),
+        AmbientPhase.Kreativ => AmbientColorMatrix.CreateCreative(),
+        AmbientPhase.Linear => AmbientColorMatrix.CreateLinear(),
+        AmbientPhase.Activation => AmbientColorMatrix.CreateFocus(),
+        AmbientPhase.Regeneration => AmbientColorMatrix.CreateCreative(),
+        AmbientPhase.EveningBalance => AmbientColorMatrix.CreateRelax(),
+        _ => AmbientColorMatrix.CreateIdentity()
     };
 
     public void Dispose()

@@ -8,7 +8,7 @@ namespace AmbientFlow.Core.Interfaces;
 /// </summary>
 public interface IAmbientProfileEngine
 {
-    Task<AmbientFlow.Core.Models.AmbientProfile> CalculateCurrentProfileAsync();
+    Task<AmbientProfile> CalculateCurrentProfileAsync();
     bool IsActive { get; }
     Task StartAsync(CancellationToken cancellationToken = default);
     Task PauseAsync();
@@ -17,5 +17,5 @@ public interface IAmbientProfileEngine
     void StopActiveFade();
     void ForceSnapOnNextCalculation();
     void ApplyIdentityMatrix();
-    event EventHandler<AmbientFlow.Core.Models.AmbientProfile>? ProfileCalculated;
+    event EventHandler<AmbientProfile>? ProfileCalculated;
 }
