@@ -44,7 +44,7 @@ public sealed class ContextAnalysisEngine : IContextAnalysisEngine, IAsyncDispos
 
     private readonly WindowDetectionService _detector;
     private readonly CpuUsageMonitor _cpuMonitor;
-    private readonly Core.Interfaces.ISettingsService _settingsService;
+    private readonly ISettingsService _settingsService;
     private readonly ILogger<ContextAnalysisEngine> _logger;
 
     // ── Polling-State ─────────────────────────────────────────────────────────
@@ -71,7 +71,7 @@ public sealed class ContextAnalysisEngine : IContextAnalysisEngine, IAsyncDispos
     // ── Constructor ───────────────────────────────────────────────────────────
 
     public ContextAnalysisEngine(
-        Core.Interfaces.ISettingsService settingsService,
+        ISettingsService settingsService,
         ILogger<ContextAnalysisEngine> logger,
         ILogger<WindowDetectionService> detectorLogger,
         ILogger<CpuUsageMonitor> cpuLogger)

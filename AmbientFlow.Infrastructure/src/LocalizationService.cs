@@ -17,15 +17,15 @@ public static class LocalizationService
         try
         {
             var systemCulture = CultureInfo.CurrentUICulture.Name;
-            var isGerman = systemCulture.Split('-')[0].ToLowerInvariant() switch
+            var detected = systemCulture.Split('-')[0].ToLowerInvariant() switch
             {
-                "de" => (Lang: SupportedLanguage.German, Cult: CultureInfo.GetCultureInfo("de-DE")),
-                "en" => (Lang: SupportedLanguage.English, Cult: CultureInfo.GetCultureInfo("en-US")),
-                _ => (Lang: SupportedLanguage.English, Cult: CultureInfo.GetCultureInfo("en-US"))
+                "de" => (Language: SupportedLanguage.German, Culture: CultureInfo.GetCultureInfo("de-DE")),
+                "en" => (Language: SupportedLanguage.English, Culture: CultureInfo.GetCultureInfo("en-US")),
+                _ => (Language: SupportedLanguage.English, Culture: CultureInfo.GetCultureInfo("en-US"))
             };
 
-            CurrentLanguage = isGerman.Lang;
-            CurrentCulture = isGerman.Cult;
+            CurrentLanguage = detected.Language;
+            CurrentCulture = detected.Culture;
 
             // Standard-Kultur und UI-Kultur für alle Threads setzen
             CultureInfo.DefaultThreadCurrentCulture = CurrentCulture;
